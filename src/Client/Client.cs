@@ -162,13 +162,13 @@ namespace SynSync.Client
 
             try
             {
-                var currentIP = ((List<Object[]>)ClassSQL.ExecuteAvecRetour("SELECT MONTPARNASSE FROM MONTPARNASSES WHERE GUID='" + sGuidSql + "'")).First()[0].ToString();
+                var currentIP = ((List<Object[]>)ClassSQL.ExecuteAvecRetour("SELECT MONTPARNASSE FROM MONTPARNASSES WHERE GUID='" + sGuidSql + "'")).Select(m => m[0].ToString()).FirstOrDefault();
                 if (!string.IsNullOrEmpty(currentIP) && currentIP != sIp)
                 {
                     //update
                     ClassSQL.Execute(string.Format("UPDATE MONTPARNASSES SET MONTPARNASSE = '{0}' WHERE GUID = '{1}'", sIp, sGuidSql));
                 }
-                else {
+                else if (string.IsNullOrEmpty(currentIP)) {
                     //add 
                     ClassSQL.Execute("INSERT INTO MONTPARNASSES (MONTPARNASSE, GUID) VALUES('" + sIp + "','" + sGuidSql + "');");
                 }
@@ -650,7 +650,7 @@ namespace SynSync.Client
                             using(var oMemoryStream = new MemoryStream(receivedState.abBuffer))
                             {
                                 var oFormatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-                                oFormatter.Binder = new SyncMessageBinder();
+                                oFormatter.Binder = new SyncMessage();
                                 var oSerializedObject = oFormatter.Deserialize(oMemoryStream);
                                 oMessage = (SyncMessage)oSerializedObject;
                             }
@@ -688,20 +688,6 @@ namespace SynSync.Client
             catch (Exception ex)
             {
                 Log.EcrireSyncClient("Client.ReceiveData() : Exception during data reception. " + ex.ToString(), Log.NIVEAULOG.Erreur, MyGUID);
-            }
-        }
-
-        /// <summary>
-        /// Only lets the types of the message assembly be deserialized.
-        /// </summary>
-        private sealed class SyncMessageBinder : System.Runtime.Serialization.SerializationBinder
-        {
-            public override Type BindToType(string assemblyName, string typeName)
-            {
-                Type oType = typeof(SyncMessage).Assembly.GetType(typeName);
-                if (oType == null)
-                    throw new System.Runtime.Serialization.SerializationException("Type not allowed : " + typeName);
-                return oType;
             }
         }
 

@@ -89,7 +89,7 @@ namespace SynSync.Server
             {
                 string sLog = String.Format("ClientInfo.SendMessage() : Cannot send message ({2}) to client {0}. Exception : {1}", this.ClientGUID, ex.ToString(), oMessage.Message.Substring(0, oMessage.Message.Length > 200 ? 200 : oMessage.Message.Length -1));
                 if (bLogException)
-                    Log.EcrireSyncServ(sLog, Log.NIVEAULOG.ERROR);
+                    Log.EcrireSyncServ(sLog, Log.NIVEAULOG.Erreur);
 
                 return false;
             }
