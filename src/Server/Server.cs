@@ -277,6 +277,9 @@ namespace SynSync.Server
                 moThreadListening.Abort();
                 moThreadListening.Join();
             }
+
+            if (ServerSocket != null)
+                ServerSocket.Close();
         }
 
         public bool SendMessageToAllLocalApplications(string sMessage)
@@ -303,11 +306,11 @@ namespace SynSync.Server
 
             if (ReceivedMessages != null && ReceivedMessages.Count > 0)
             {
-                ReceivedMessages =
-                      ReceivedMessages.Where(m => m.SendTime > oDateToRemove && m.IsDelivered).ToList();
-
                 IEnumerable<SyncMessage> oMessagesNotDelivered =
                     ReceivedMessages.Where(m => m.SendTime > oDateToRemove && !m.IsDelivered);
+
+                ReceivedMessages =
+                      ReceivedMessages.Where(m => m.SendTime > oDateToRemove && m.IsDelivered).ToList();
                 if (oMessagesNotDelivered != null && oMessagesNotDelivered.Count() > 0)
                 {
                     foreach (SyncMessage oMess in oMessagesNotDelivered)
@@ -549,9 +552,17 @@ namespace SynSync.Server
                     new Thread(() =>
                         {
                             SyncMessage oResMessage;
-                            using (MemoryStream oMemReader = new MemoryStream(oCurrentState.abBuffer))
+                            try
                             {
-                                oResMessage = (new BinaryFormatter().Deserialize(oMemReader) as SyncMessage);
+                                using (MemoryStream oMemReader = new MemoryStream(oCurrentState.abBuffer))
+                                {
+                                    oResMessage = (new BinaryFormatter().Deserialize(oMemReader) as SyncMessage);
+                                }
+                            }
+                            catch (Exception ex)
+                            {
+                                Log.EcrireSyncServ("Server.SocketAsynReceive() : Received data is not a SyncMessage. Exception : " + ex.ToString(), Log.NIVEAULOG.MAXI);
+                                return;
                             }
 
                             if (oResMessage != null)
@@ -634,7 +645,7 @@ namespace SynSync.Server
                     //writing log in file
                     if (mbAutoLogMessage)
                     {
-                        File.AppendAllText(@"C:\Vega5\syncom\ServerMessages.txt", DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + " : " + oReceivedMessage.Message + Environment.NewLine);
+                        File.AppendAllText(Path.Combine(ClassConst.rep_travail, "ServerMessages.txt"), DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss") + " : " + oReceivedMessage.Message + Environment.NewLine);
                     }
                 }
                 catch { }
