@@ -311,6 +311,7 @@ namespace SynSync.Tests
             finally
             {
                 oHttp.Stop();
+                ClassSQL.Execute("DELETE FROM MONTPARNASSES WHERE GUID = @p0", sGuid);
             }
         }
 
