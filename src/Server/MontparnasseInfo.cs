@@ -85,17 +85,22 @@ namespace SynSync.Server
             if (MontparnasseSocket != null)
                 MontparnasseSocket.Close();
 
-            MontparnasseSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            MontparnasseSocket.BeginConnect(new IPEndPoint(MontparnasseIP, MontparnassePort), null, null)
-                .AsyncWaitHandle.WaitOne(MontparnasseSocketHelper.DefaultCommunicationTimeOut * 1000);
+            Socket oSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            try
+            {
+                oSocket.BeginConnect(new IPEndPoint(MontparnasseIP, MontparnassePort), null, null)
+                    .AsyncWaitHandle.WaitOne(MontparnasseSocketHelper.DefaultCommunicationTimeOut * 1000);
+            }
+            catch (SocketException) { }
 
-            if (!MontparnasseSocket.Connected)
+            if (!oSocket.Connected)
             {
                 Log.EcrireSyncServ(String.Format("MontparnasseInfo.CreateConnectSocket() : Cannot connect to montparnasse {0} ({1})", MontparnasseGUID, MontparnasseIP), Log.NIVEAULOG.MAXI);
-                MontparnasseSocket.Close();
+                oSocket.Close();
                 MontparnasseSocket = null;
                 return false;
             }
+            MontparnasseSocket = oSocket;
             return true;
         }
 
@@ -140,14 +145,15 @@ namespace SynSync.Server
             {
                 if (!IsConnected && !CreateConnectSocket())
                     return null;
+                Socket oSocket = MontparnasseSocket;
                 try
                 {
-                    return MontparnasseSocketHelper.SendMessageAndRetrieveResponse(oMessage, MontparnasseSocket);
+                    return MontparnasseSocketHelper.SendMessageAndRetrieveResponse(oMessage, oSocket);
                 }
                 catch (Exception ex)
                 {
                     Log.EcrireSyncServ(String.Format("MontparnasseInfo.SendMessage() : Cannot send message to montparnasse {0}. Exception : {1}", MontparnasseGUID, ex.ToString()), Log.NIVEAULOG.MAXI);
-                    MontparnasseSocket.Close();
+                    oSocket.Close();
                     MontparnasseSocket = null;
                     return null;
                 }

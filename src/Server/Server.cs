@@ -311,6 +311,7 @@ namespace SynSync.Server
 
                 ReceivedMessages =
                       ReceivedMessages.Where(m => m.SendTime > oDateToRemove && m.IsDelivered).ToList();
+
                 if (oMessagesNotDelivered != null && oMessagesNotDelivered.Count() > 0)
                 {
                     foreach (SyncMessage oMess in oMessagesNotDelivered)
