@@ -43,7 +43,7 @@ namespace SynSync.Client
 
         // Threads
         private Thread ListeningThread;
-        public static bool IsListening { get; set; }
+        public bool IsListening { get; set; }
         public string MyGUID { get; private set; }
 
         private int _DefaultTimeoutForCommunication;
@@ -63,7 +63,7 @@ namespace SynSync.Client
         /// <param name="iServerSocketPort">Port used by server for communications</param>
         /// <param name="bAutoStart">Automatically launch socket listening ?</param>
         public Client(string sAppliClientGUID, int iServerSocketPort, int iLocalPortForSend, bool bAutoStart = true)
-            : this(sAppliClientGUID, iServerSocketPort, bAutoStart)
+            : this(sAppliClientGUID, bAutoStart, iServerSocketPort, iLocalPortForSend)
         {
             ListenDefaultSocketPort = iLocalPortForSend;
         }
@@ -73,7 +73,7 @@ namespace SynSync.Client
         /// <param name="iServerSocketPort">Port used by server for communications</param>
         /// <param name="bAutoStart">Automatically listen for socket</param>
         public Client(string sAppliClientGUID, int iServerSocketPort, bool bAutoStart = true)
-            : this(sAppliClientGUID, bAutoStart)
+            : this(sAppliClientGUID, bAutoStart, iServerSocketPort)
         {
             ServerDefaultSocketPort = iServerSocketPort;
         }
@@ -85,13 +85,17 @@ namespace SynSync.Client
         /// <summary>
         /// LOW LEVEL constructor used by other constructors.
         /// </summary>
-        public Client(string sAppliClientGUID, bool bAutoStart = true)
+        /// <param name="iServerSocketPort">Port used by server for communications, 0 : default port</param>
+        /// <param name="iLocalPortForSend">Local port listened for the server, 0 : a free port</param>
+        public Client(string sAppliClientGUID, bool bAutoStart = true, int iServerSocketPort = 0, int iLocalPortForSend = 0)
         {
             if (string.IsNullOrEmpty(sAppliClientGUID)) 
             {
             	throw new ArgumentNullException("sAppliClientGUID", "Client.ctor() : ClientGUID Must be filled");
             }
             MyGUID = sAppliClientGUID;
+            _ServerDefaultSocketPort = iServerSocketPort;
+            _ListenDefaultSocketPort = iLocalPortForSend;
 
             this.moSocketHelper = new SocketHelper();
           moSocketHelper.DefaultCommunicationTimeOut = 2;
@@ -102,7 +106,7 @@ namespace SynSync.Client
             this.timer_Server_Test = new System.Timers.Timer(this.CONST_TIMER_CLIENT_SERVER_TEST_SECONDS * 1000);
 
             #region Get a port available locally for our ListenSocket
-            bool bo_l_PortOK = false;
+            bool bo_l_PortOK = iLocalPortForSend > 0;
             var oRandomTemp = new Random();
             while (!bo_l_PortOK)
             {
@@ -123,7 +127,7 @@ namespace SynSync.Client
             }
             #endregion
 
-            Client.IsListening = true;
+            this.IsListening = true;
             moWaiterReceive = new ManualResetEvent(false);
 
             if (bAutoStart)
@@ -646,14 +650,7 @@ namespace SynSync.Client
                     {
                         if (receivedState != null && receivedState.abBuffer != null && receivedState.abBuffer.Length > 0)
                         {
-                            SyncMessage oMessage = null;
-                            using(var oMemoryStream = new MemoryStream(receivedState.abBuffer))
-                            {
-                                var oFormatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
-                                oFormatter.Binder = new SyncMessage();
-                                var oSerializedObject = oFormatter.Deserialize(oMemoryStream);
-                                oMessage = (SyncMessage)oSerializedObject;
-                            }
+                            SyncMessage oMessage = this.moSocketHelper.ReceiveMessage(receivedState.abBuffer, iByteReceived, workingSocket);
                             if (oMessage != null)
                             {
                                 Log.EcrireSyncClient("RECEIVED : " + oMessage.Message.ToString(),
@@ -680,6 +677,7 @@ namespace SynSync.Client
                         this.moSocketHelper.SendMessage(new SyncMessage("NOK"), receivedState.moWorkingSocket);
                     }
                 }
+                workingSocket.Close();
             }
             catch (System.AccessViolationException oREx)
             {
@@ -793,22 +791,26 @@ namespace SynSync.Client
             string sGuid = cl_V_oXmlMessage.xml_getMessages().Split('^')[0];
             string[] oParameters = cl_V_oXmlMessage.xml_getItems(sGuid).Split('^');
 
-            SyncMessage oCurrent = cl_FoundStatusMessages.FirstOrDefault<SyncMessage>(
-                new Func<SyncMessage, bool>(m => { return m.GuidMessage == cl_V_oXmlMessage.xml_getValue(sGuid, oParameters[0]); }));
-            
-            if(oCurrent == null)
+            SyncMessage oCurrent;
+            lock (cl_FoundStatusMessages)
             {
-                oCurrent = new SyncMessage();
-                oCurrent.GuidMessage = cl_V_oXmlMessage.xml_getValue(sGuid, oParameters[0]);
-                oCurrent.IsDelivered = false;
-                cl_FoundStatusMessages.Add(oCurrent);
-            }
-            
-            // Already treated. We dont want to notify Client again.
-            if (oCurrent.IsDelivered)
-                return;
+                oCurrent = cl_FoundStatusMessages.FirstOrDefault<SyncMessage>(
+                    new Func<SyncMessage, bool>(m => { return m.GuidMessage == cl_V_oXmlMessage.xml_getValue(sGuid, oParameters[0]); }));
 
-            oCurrent.IsDelivered = cl_V_oXmlMessage.xml_getValue(sGuid, oParameters[1]) == Const.CONST_FOUND_RECEIVER;
+                if(oCurrent == null)
+                {
+                    oCurrent = new SyncMessage();
+                    oCurrent.GuidMessage = cl_V_oXmlMessage.xml_getValue(sGuid, oParameters[0]);
+                    oCurrent.IsDelivered = false;
+                    cl_FoundStatusMessages.Add(oCurrent);
+                }
+
+                // Already treated. We dont want to notify Client again.
+                if (oCurrent.IsDelivered)
+                    return;
+
+                oCurrent.IsDelivered = cl_V_oXmlMessage.xml_getValue(sGuid, oParameters[1]) == Const.CONST_FOUND_RECEIVER;
+            }
 
             // New message notification to Client App.
             if (oCurrent.IsDelivered)
@@ -858,6 +860,8 @@ namespace SynSync.Client
             catch (Exception ex)
             {
                 Log.EcrireSyncClient("Client.Server_pl_TestActivity() : Cannot test server activity ! Exception : " + ex.ToString(), Log.NIVEAULOG.Erreur, MyGUID);
+                if (this.SocketSendToServer != null)
+                    this.SocketSendToServer.Close();
                 this.SocketSendToServer = null;
             }
             finally

@@ -64,7 +64,7 @@ namespace SynSync.Common
                 // Si oMessageRetour = NULL, cela signifie qu'une erreur est survenue
                 if (oMessageRetour == null) return false;
                 if (!String.IsNullOrEmpty(oMessageRetour.Message))
-                    bRetour = oMessageRetour.Message == sExpectedResponse;
+                    bRetour = String.IsNullOrEmpty(sExpectedResponse) || oMessageRetour.Message == sExpectedResponse;
                 else
                     return !String.IsNullOrEmpty(oMessageRetour.Message);
             }
@@ -139,13 +139,15 @@ namespace SynSync.Common
                 if (!bIPAddress) throw new ArgumentException("sIP", String.Format("SocketHelper.SendMessageAndRetrieveReponse : IP provided seems not be in correct format. Actual {0}", sIP));
 
 
-                TcpClient oClient = new TcpClient();
-                oClient.Connect(new IPEndPoint(oIpAddress, iPort));
-                Socket oSocket = oClient.Client;
-                // Timeout pour la réception
-                oSocket.ReceiveTimeout = DefaultCommunicationTimeOut;
+                using (TcpClient oClient = new TcpClient())
+                {
+                    oClient.Connect(new IPEndPoint(oIpAddress, iPort));
+                    Socket oSocket = oClient.Client;
+                    // Timeout pour la réception
+                    oSocket.ReceiveTimeout = DefaultCommunicationTimeOut;
 
-                return SendMessageAndRetrieveResponse(oMessage, oSocket);                
+                    return SendMessageAndRetrieveResponse(oMessage, oSocket);
+                }
             }
             catch (Exception ex)
             {
@@ -154,7 +156,7 @@ namespace SynSync.Common
         }
 
         /// <summary>
-        /// Send the provided message / order to a remote host and retrieve its response (waiting at most DefaultCommunicationTimeOut seconds for each step. Retrieving the response in a single 128KB read)
+        /// Send the provided message / order to a remote host and retrieve its response (waiting at most DefaultCommunicationTimeOut seconds for each step. Retrieving the response by reads of 128KB at most)
         /// </summary>
         /// <param name="oMessage">Message to send to server.</param>
         /// <param name="oSocketMessage">Socket that manage the connection with the client.</param>
@@ -184,7 +186,7 @@ namespace SynSync.Common
                             int iByteRead = 0;
                             byte[] aBytes = new byte[131072]; // 128 Ko
 
-                            IAsyncResult iAsyncRead = oSocketMessage.BeginReceive(aBytes, 0, oSocketMessage.Available, System.Net.Sockets.SocketFlags.None, out oError, null, null);
+                            IAsyncResult iAsyncRead = oSocketMessage.BeginReceive(aBytes, 0, aBytes.Length, System.Net.Sockets.SocketFlags.None, out oError, null, null);
                             bool bWaitResultRead = iAsyncRead.AsyncWaitHandle.WaitOne(new TimeSpan(0, 0, DefaultCommunicationTimeOut));
 
                             if (bWaitResultRead)
@@ -195,8 +197,7 @@ namespace SynSync.Common
                                     // Deserialize response into SyncMessage
                                     try
                                     {
-                                        using (MemoryStream msStream = new MemoryStream(aBytes))
-                                            oResponseMessage = (SyncMessage)(new BinaryFormatter() { Binder = new SyncMessage() }).Deserialize(msStream);
+                                        oResponseMessage = ReceiveMessage(aBytes, iByteRead, oSocketMessage);
                                     }
                                     catch (Exception ex)
                                     {
@@ -220,6 +221,38 @@ namespace SynSync.Common
             }
 
             return oResponseMessage;
+        }
+
+        /// <summary>
+        /// Deserialize the message whose first bytes are already read, reading the rest from the socket when it comes in several parts
+        /// (waiting at most DefaultCommunicationTimeOut seconds for each part)
+        /// </summary>
+        /// <param name="aBytes">Buffer holding the bytes already read, used for the next reads</param>
+        /// <param name="iByteRead">Number of bytes already read</param>
+        /// <param name="oSocketMessage">Socket the message comes from</param>
+        /// <returns>The message received</returns>
+        public SyncMessage ReceiveMessage(byte[] aBytes, int iByteRead, Socket oSocketMessage)
+        {
+            using (MemoryStream msStream = new MemoryStream())
+            {
+                msStream.Write(aBytes, 0, iByteRead);
+                while (true)
+                {
+                    try
+                    {
+                        msStream.Position = 0;
+                        return (SyncMessage)(new BinaryFormatter() { Binder = new SyncMessage() }).Deserialize(msStream);
+                    }
+                    catch
+                    {
+                        // Message not complete : wait for its next part
+                        if (!oSocketMessage.Poll(DefaultCommunicationTimeOut * 1000000, SelectMode.SelectRead) || (iByteRead = oSocketMessage.Receive(aBytes)) == 0)
+                            throw;
+                        msStream.Position = msStream.Length;
+                        msStream.Write(aBytes, 0, iByteRead);
+                    }
+                }
+            }
         }
 
         private bool RetryUntilSuccessOrTimeout(Func<bool> oTestingMethod, TimeSpan oTimeOut, int iWaitTime)

@@ -19,8 +19,9 @@ namespace SynSync.Common
         public static string GetMD5(this byte[] oArray)
         {
             // get Md5 for comparaison
-            MD5 md5 = MD5.Create();
-            byte[] result = md5.ComputeHash(oArray);
+            byte[] result;
+            using (MD5 md5 = MD5.Create())
+                result = md5.ComputeHash(oArray);
 
             StringBuilder strBuild = new StringBuilder();
             for (int i = 0; i < result.Length; i++)

@@ -171,7 +171,7 @@ namespace SynSync.Server
 
         public override int GetHashCode()
         {
-            return this.ClientGUID.GetHashCode();
+            return this.ClientGUID.ToLower().GetHashCode();
         }
 
         public override string ToString()

@@ -268,8 +268,15 @@ namespace SynSync.Server
             if (SocketRefreshTimer.Enabled)
             {
                 SocketRefreshTimer.Stop();
-                SocketRefreshTimer.Elapsed -= ClearOldMessagesTimer_Elapsed;
+                SocketRefreshTimer.Elapsed -= SocketTimerCallback;
                 SocketRefreshTimer.Dispose();
+            }
+
+            if (ClearOldMessagesTimer.Enabled)
+            {
+                ClearOldMessagesTimer.Stop();
+                ClearOldMessagesTimer.Elapsed -= ClearOldMessagesTimer_Elapsed;
+                ClearOldMessagesTimer.Dispose();
             }
 
             if (moThreadListening != null)
@@ -293,6 +300,8 @@ namespace SynSync.Server
 
             foreach (ClientInfo oClient in oAllClientsAlive)
             {
+                // the status of the previous message resets the list : each application gets its own message
+                this.ListGUIDLocalApplicationsToBroadCast = new List<string> { oClient.ClientGUID };
                 bResult &=
                     this.SendMessageToLocalApplications(new SyncMessage(sMessage, ServerUniqueID, oClient.ClientGUID, null));
             }
@@ -306,11 +315,15 @@ namespace SynSync.Server
 
             if (ReceivedMessages != null && ReceivedMessages.Count > 0)
             {
-                IEnumerable<SyncMessage> oMessagesNotDelivered =
-                    ReceivedMessages.Where(m => m.SendTime > oDateToRemove && !m.IsDelivered);
+                IEnumerable<SyncMessage> oMessagesNotDelivered;
+                lock (LockObject)
+                {
+                    oMessagesNotDelivered =
+                        ReceivedMessages.Where(m => m.SendTime > oDateToRemove && !m.IsDelivered).ToList();
 
-                ReceivedMessages =
-                      ReceivedMessages.Where(m => m.SendTime > oDateToRemove && m.IsDelivered).ToList();
+                    ReceivedMessages =
+                          ReceivedMessages.Where(m => m.SendTime > oDateToRemove && m.IsDelivered).ToList();
+                }
 
                 if (oMessagesNotDelivered != null && oMessagesNotDelivered.Count() > 0)
                 {
@@ -319,9 +332,13 @@ namespace SynSync.Server
                         SyncMessage oStatusMess = this.CreateStatusMessage(oMess);
 
                         List<MontparnasseInfo> list = ListMontparnasses;
-                        this.SendToMontparnasseInfo(oStatusMess, (from m in list where m.MontparnasseGUID == oMess.InitialSender && m.IsAlive select m).FirstOrDefault());
+                        MontparnasseInfo oMontparnasseSender = (from m in list where m.MontparnasseGUID == oMess.InitialSender && m.IsAlive select m).FirstOrDefault();
+                        // A message of an application has no Montparnasse to notify
+                        if (oMontparnasseSender != null)
+                            this.SendToMontparnasseInfo(oStatusMess, oMontparnasseSender);
 
-                        ReceivedMessages.Remove(oMess);
+                        lock (LockObject)
+                            ReceivedMessages.Remove(oMess);
                     }
                 }
             }
@@ -402,7 +419,7 @@ namespace SynSync.Server
 
                 if (oClientToBroadCast != null && oClientToBroadCast.Count > 0)
                 {
-                    bool bIsCorrectlySend = true;
+                    bool bIsCorrectlySend = false;
                     Action<ClientInfo> oAction
                         =
                         delegate(ClientInfo oClient) { bIsCorrectlySend |= oClient.SendMessage(oClearMessage, true, "OK"); };
@@ -550,22 +567,10 @@ namespace SynSync.Server
 
                 if (iBytesRead > 0)
                 {
+                    // A message may come in several reads : all of it is read before the next receive. Data that is not a SyncMessage ends the connection
+                    SyncMessage oResMessage = this.moSocketHelper.ReceiveMessage(oCurrentState.abBuffer, iBytesRead, moSockethandler);
                     new Thread(() =>
                         {
-                            SyncMessage oResMessage;
-                            try
-                            {
-                                using (MemoryStream oMemReader = new MemoryStream(oCurrentState.abBuffer))
-                                {
-                                    oResMessage = (new BinaryFormatter().Deserialize(oMemReader) as SyncMessage);
-                                }
-                            }
-                            catch (Exception ex)
-                            {
-                                Log.EcrireSyncServ("Server.SocketAsynReceive() : Received data is not a SyncMessage. Exception : " + ex.ToString(), Log.NIVEAULOG.MAXI);
-                                return;
-                            }
-
                             if (oResMessage != null)
                             {
                                 this.TreatReceivedData(oResMessage, moSockethandler);
@@ -710,11 +715,13 @@ namespace SynSync.Server
                 {
                     if (!oReceivedMessage.HighPriority)
                     {
-                        ReceivedMessages.Add(oReceivedMessage);
+                        lock (LockObject)
+                            ReceivedMessages.Add(oReceivedMessage);
                     }
                     else
                     {
-                        ReceivedHighPriorityMessages.Add(oReceivedMessage);
+                        lock (LockObject)
+                            ReceivedHighPriorityMessages.Add(oReceivedMessage);
 
                         if (!ClassSQL.ExecuteMessage(oReceivedMessage.GuidMessage, oReceivedMessage.Receiver, oReceivedMessage.InitialSender, ClassSQL.Maintenant(), oReceivedMessage.Message, true, ""))
                             Log.EcrireSyncServ(String.Format("Impossible d'enregistrer le message prioritaire {0} en base de données.", oReceivedMessage.Message), Log.NIVEAULOG.MAXI);
@@ -1002,7 +1009,9 @@ namespace SynSync.Server
             {
                 if (bNewMontparnasse)
                 {
-                    IEnumerable<SyncMessage> oMessageToSend = from m in this.ReceivedHighPriorityMessages where m.Receiver == oMontparnasseExist.MontparnasseGUID || oMontparnasseExist.RelatedClients.Any(s => s.ClientGUID == m.Receiver) select m;
+                    IEnumerable<SyncMessage> oMessageToSend;
+                    lock (LockObject)
+                        oMessageToSend = (from m in this.ReceivedHighPriorityMessages where m.Receiver == oMontparnasseExist.MontparnasseGUID || oMontparnasseExist.RelatedClients.Any(s => s.ClientGUID == m.Receiver) select m).ToList();
                     if (oMessageToSend != null && oMessageToSend.Count() > 0)
                     {
                         foreach (SyncMessage oMessageHighPriority in oMessageToSend)
@@ -1089,7 +1098,7 @@ namespace SynSync.Server
                         case 0: // SERVER ONLY
                             if (oMessage.Receiver == ServerUniqueID)
                             {
-                                this.DoTreatmentAccordingToMessage(oMessage.Message);
+                                this.DoTreatmentAccordingToMessage(oMessage.Message, sIPToExcept == this.msMonIp);
                                 return;
                             }
 
@@ -1167,7 +1176,8 @@ namespace SynSync.Server
         /// Do Action according to ClearMessage
         /// </summary>
         /// <param name="sClearMessage">The message received (Should be the functional part of message excluding header)</param>
-        private void DoTreatmentAccordingToMessage(string sClearMessage)
+        /// <param name="bFromThisMachine">Does the message come from an application of this machine ?</param>
+        private void DoTreatmentAccordingToMessage(string sClearMessage, bool bFromThisMachine)
         {
             if (string.IsNullOrEmpty(sClearMessage))
                 throw new ArgumentNullException("Server.DoTreatmentAccordingToMessage() : ClearMesasge must be filled");
@@ -1192,17 +1202,27 @@ namespace SynSync.Server
                     if (oGareLinked != null && !oGareLinked.IsAlive)
                         oGareLinked.IsAlive = true;
 
+                    // Clearing the server or changing its settings : only for the applications of this machine
+                    if (!bFromThisMachine && (sCommand == "ClearMessages" || sCommand == "ClearServer" || sCommand == "AutoLogMessage"))
+                    {
+                        Log.EcrireSyncServ(String.Format("Server.DoTreatmentAccordingToMessage() : command {0} of {1} refused, it does not come from this machine", sCommand, sSender), Log.NIVEAULOG.MAXI);
+                        return;
+                    }
+
                     switch (sCommand)
                     {
                         case "ClearMessages":
                             if (mbDebugMode)
                                 Log.EcrireSyncServ("Receive clear message command", Log.NIVEAULOG.FULL);
-                            if (ReceivedMessages != null && ReceivedMessages.Count > 0)
+                            lock (LockObject)
                             {
-                                ReceivedMessages.Clear();
-                                if (ReceivedMessages.Count == 0)
+                                if (ReceivedMessages != null && ReceivedMessages.Count > 0)
                                 {
-                                    sResponse = CONST_COMMAND_ANSWER + sCommand + "_0";
+                                    ReceivedMessages.Clear();
+                                    if (ReceivedMessages.Count == 0)
+                                    {
+                                        sResponse = CONST_COMMAND_ANSWER + sCommand + "_0";
+                                    }
                                 }
                             }
                             break;
@@ -1273,7 +1293,8 @@ namespace SynSync.Server
                                 Log.EcrireSyncServ("Receive clear server command", Log.NIVEAULOG.FULL);
 
                             ListMontparnasses.Clear();
-                            ReceivedMessages.Clear();
+                            lock (LockObject)
+                                ReceivedMessages.Clear();
 
                             break;
 
@@ -1525,7 +1546,8 @@ namespace SynSync.Server
                 !oIncomingMessage.Message.StartsWith(Const.CONST_DECONNECT_WORD)
                 ) return false;
 
-            if (this.ReceivedMessages.Count(m => m.GuidMessage == oIncomingMessage.GuidMessage) >= 1) return false;
+            lock (LockObject)
+                if (this.ReceivedMessages.Count(m => m.GuidMessage == oIncomingMessage.GuidMessage) >= 1) return false;
 
             return true;
         }

@@ -46,9 +46,9 @@ namespace SynSync.Tests
         /// <summary>
         /// A connected application whose guid is name-xxxx^soft^licence
         /// </summary>
-        public Appli Appli(string sNom, string sLogiciel = "SOFT", string sLicence = "LIC")
+        public Appli Appli(string sNom, string sLogiciel = "SOFT", string sLicence = "LIC", int iPortEcoute = 0)
         {
-            Appli oAppli = new Appli(String.Format("{0}-{1}^{2}^{3}", sNom, Guid.NewGuid().ToString("N").Substring(0, 8), sLogiciel, sLicence), Port);
+            Appli oAppli = new Appli(String.Format("{0}-{1}^{2}^{3}", sNom, Guid.NewGuid().ToString("N").Substring(0, 8), sLogiciel, sLicence), Port, iPortEcoute);
             moApplis.Add(oAppli);
             Assert.Equal("PONG", oAppli.Client.Connect());
             Thread.Sleep(500);
@@ -93,9 +93,9 @@ namespace SynSync.Tests
         public readonly Client.Client Client;
         public readonly ConcurrentQueue<string> Recus = new ConcurrentQueue<string>();
 
-        public Appli(string sGuid, int iPort)
+        public Appli(string sGuid, int iPort, int iPortEcoute = 0)
         {
-            Client = new Client.Client(sGuid, iPort);
+            Client = iPortEcoute > 0 ? new Client.Client(sGuid, iPort, iPortEcoute) : new Client.Client(sGuid, iPort);
             Client.OnMessageReceived += (s, e) => Recus.Enqueue(e.Message);
             Client.OnXmlWDCommand += (sCommande, sXml) => { Recus.Enqueue("XML:" + sCommande); return true; };
         }
@@ -113,7 +113,7 @@ namespace SynSync.Tests
     }
 
     /// <summary>
-    /// A Montparnasse of the test's own on another loopback address, port 5959 : keeps what it receives, answers PONG or OK
+    /// A Montparnasse of the test's own on another loopback address, port 5959 : keeps what it receives, answers PONG or OK in two parts
     /// </summary>
     public sealed class Gare : IDisposable
     {
@@ -154,7 +154,10 @@ namespace SynSync.Tests
                     using (MemoryStream oStream = new MemoryStream(abBuffer))
                         sMessage = ((SyncMessage)new BinaryFormatter { Binder = new SyncMessage() }.Deserialize(oStream)).Message;
                     Recus.Enqueue(sMessage);
-                    oSocket.Send(new SyncMessage(sMessage.StartsWith("PING") ? "PONG" : "OK", false, false).BinarySerialize());
+                    byte[] abReponse = new SyncMessage(sMessage.StartsWith("PING") ? "PONG" : "OK", false, false).BinarySerialize();
+                    oSocket.Send(abReponse, 10, SocketFlags.None);
+                    Thread.Sleep(50);
+                    oSocket.Send(abReponse, 10, abReponse.Length - 10, SocketFlags.None);
                 }
             }
             catch (SocketException) { }

@@ -60,6 +60,8 @@ namespace SynSync.Tests
                 oInfo.TestIfAlive();
 
                 Assert.True(oInfo.IsAlive);
+                // NULL : any answer will do
+                Assert.True(oInfo.SendMessage(new SyncMessage("PING", false, false), true, null));
             }
         }
 

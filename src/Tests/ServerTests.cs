@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
 using System.Threading;
 using SynSql;
@@ -37,11 +38,16 @@ namespace SynSync.Tests
         {
             using (Banc oBanc = new Banc())
             {
+                TcpListener oLibre = new TcpListener(IPAddress.Loopback, 0);
+                oLibre.Start();
+                int iPortEcoute = ((IPEndPoint)oLibre.LocalEndpoint).Port;
+                oLibre.Stop();
                 Appli oA = oBanc.Appli("A");
-                Appli oB = oBanc.Appli("B");
+                Appli oB = oBanc.Appli("B", iPortEcoute: iPortEcoute);
 
                 Assert.True(Banc.Attendre(() => oA.Client.cl_KnownClients.Any(c => c.ClientGUID == oB.Client.MyGUID)));
-                Assert.Contains(oBanc.Serveur.ListLocalClients, c => c.ClientGUID == oB.Client.MyGUID && c.CommunicationPort == oB.Client.ListenDefaultSocketPort);
+                Assert.Contains(oBanc.Serveur.ListLocalClients, c => c.ClientGUID == oB.Client.MyGUID && c.CommunicationPort == iPortEcoute);
+                Assert.True(Banc.Attendre(() => oB.Client.cl_KnownClients.Any(c => c.ClientGUID == oA.Client.MyGUID)));
             }
         }
 
@@ -50,14 +56,17 @@ namespace SynSync.Tests
         {
             using (Banc oBanc = new Banc())
             {
+                Appli oA = oBanc.Appli("A");
                 Appli oB = oBanc.Appli("B");
+                Assert.True(Banc.Attendre(() => oA.Client.cl_KnownClients.Any(c => c.ClientGUID == oB.Client.MyGUID)));
 
                 oBanc.Quitter(oB);
-                Appli oC = oBanc.Appli("C");
 
                 Assert.False(oBanc.Serveur.ListLocalClients.Single(c => c.ClientGUID == oB.Client.MyGUID).IsAlive);
-                Assert.True(Banc.Attendre(() => oC.Client.cl_KnownClients.Any(c => c.ClientGUID == oC.Client.MyGUID)));
-                Assert.DoesNotContain(oC.Client.cl_KnownClients, c => c.ClientGUID == oB.Client.MyGUID);
+                Assert.True(Banc.Attendre(() => !oA.Client.cl_KnownClients.Any(c => c.ClientGUID == oB.Client.MyGUID)));
+                // A still listens once B is gone
+                oBanc.Commande(oA, "GetMessages");
+                oA.Attend("ANSWER_GetMessages_");
             }
         }
 
@@ -75,6 +84,10 @@ namespace SynSync.Tests
 
                 Assert.EndsWith("|" + sTexte, oB.Attend(sTexte));
                 Assert.False(oC.ARecu(sTexte, 500));
+
+                string sLong = sTexte + new string('x', 300000);
+                oA.Client.Send(String.Format("CHAT:{0}>{1}|{2}", oA.Client.MyGUID, oB.Client.MyGUID, sLong));
+                Assert.EndsWith("|" + sLong, oB.Attend(sLong));
             }
         }
 
@@ -91,6 +104,11 @@ namespace SynSync.Tests
                 oB.Attend("XML:Ordre");
                 oA.Attend("FOUND");
                 Assert.False(oA.ARecu("XML:Ordre", 500));
+
+                oBanc.Quitter(oB);
+                Banc.Vider(oA);
+                oA.Client.SendMessage(new SyncMessage("Ordre", oA.Client.MyGUID, oB.Client.MyGUID));
+                Assert.False(oA.ARecu("FOUND", 1000));
             }
         }
 
@@ -144,6 +162,14 @@ namespace SynSync.Tests
                 Appli oA = oBanc.Appli("A");
                 oBanc.Commande(oA, "GetMessages");
                 oA.Attend("ANSWER_GetMessages_1");
+                // the server asks an unknown address its id by HTTP first : the first request of a process takes about a second
+                new syncom.SynCom().httprequete("http://127.0.0.2:5555/SERVEUR");
+                using (Gare oGare = new Gare())
+                    Assert.Equal("OK", oGare.Envoyer(oBanc.Port, new SyncMessage("ClearServer", oGare.Guid, oBanc.ServeurId)));
+                Thread.Sleep(500);
+                Banc.Vider(oA);
+                oBanc.Commande(oA, "GetMessages");
+                Assert.Equal("ANSWER_GetMessages_3", oA.Attend("ANSWER_GetMessages_"));
                 Banc.Vider(oA);
 
                 oBanc.Commande(oA, "ClearServer");
@@ -192,6 +218,7 @@ namespace SynSync.Tests
 
                 oA.Attend("XML:NewMessages");
                 oB.Attend("XML:NewMessages");
+                Assert.True(oBanc.Serveur.SendMessageToAllLocalApplications("NewMessages"));
             }
         }
 
@@ -321,6 +348,9 @@ namespace SynSync.Tests
             using (Banc oBanc = new Banc())
             using (Gare oGare = new Gare())
             {
+                Appli oA = oBanc.Appli("A");
+                oBanc.Commande(oA, "GetMessages");
+                oA.Attend("ANSWER_GetMessages_");
                 oGare.Annoncer(oBanc);
                 oGare.Envoyer(oBanc.Port, new SyncMessage("Perdu", oGare.Guid, "personne^SOFT^LIC"));
                 oGare.Attend(Const.CONST_NOTFOUND_RECEIVER);

@@ -36,8 +36,18 @@ namespace SynSync.Tests
 
         public void Send(string _sSendMessage, bool _bEncrypt = true, string _sIPToSend = "127.0.0.1")
         {
+            if (moTcpClient != null)
+                moTcpClient.Close();
             moTcpClient = new TcpClient();
-            moTcpClient.Connect(new IPEndPoint(IPAddress.Parse(_sIPToSend), SendPort));
+            try
+            {
+                moTcpClient.Connect(new IPEndPoint(IPAddress.Parse(_sIPToSend), SendPort));
+            }
+            catch
+            {
+                moTcpClient.Close();
+                throw;
+            }
             Socket oClientSocket = moTcpClient.Client;
             byte[] abBytesToSend = null;
             if (_bEncrypt)
