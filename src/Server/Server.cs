@@ -7,7 +7,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
-using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using System.Threading;
 using SynSync.Common;
@@ -294,9 +293,6 @@ namespace SynSync.Server
             bool bResult = true;
 
             IEnumerable<ClientInfo> oAllClientsAlive = from m in ListLocalClients where m.IsAlive select m;
-
-            this.ListGUIDLocalApplicationsToBroadCast.Clear();
-            this.ListGUIDLocalApplicationsToBroadCast.AddRange(from m in oAllClientsAlive select m.ClientGUID);
 
             foreach (ClientInfo oClient in oAllClientsAlive)
             {
