@@ -18,6 +18,5 @@ namespace SynSync.Common
         /// </summary>
         string Connect();
         string GetNbMessagesFromServer();
-        void Dispose();
     }
 }

@@ -40,8 +40,8 @@ namespace SynSync.Common
         public SocketHelper()
         {
             // On récupère l'ip de la machine sur laquelle nous sommes
-            syncom.SynCom syncom = new syncom.SynCom();
-            msMonIp = syncom.GetMonIp(); 
+            syncom.SynCom oSyncom = new syncom.SynCom();
+            msMonIp = oSyncom.GetMonIp(); 
         }
 
         /// <summary>
@@ -96,7 +96,7 @@ namespace SynSync.Common
             {
                 oMessage.SendTime = DateTime.Now;
                 byte[] aMsg = Tools.BinarySerialize(oMessage);
-                IAsyncResult iAsyncSend = oSocketMessage.BeginSend(aMsg, 0, aMsg.Length, System.Net.Sockets.SocketFlags.None, null, null); ;
+                IAsyncResult iAsyncSend = oSocketMessage.BeginSend(aMsg, 0, aMsg.Length, SocketFlags.None, null, null);
                 bool bWaitForASend = iAsyncSend.AsyncWaitHandle.WaitOne(new TimeSpan(0, 0, DefaultCommunicationTimeOut));
 
                 if (bWaitForASend)
@@ -172,7 +172,7 @@ namespace SynSync.Common
             {
                 oMessage.SendTime = DateTime.Now;
                 byte[] aMsg = Tools.BinarySerialize(oMessage);
-                IAsyncResult iAsyncSend = oSocketMessage.BeginSend(aMsg, 0, aMsg.Length, System.Net.Sockets.SocketFlags.None, null, null);
+                IAsyncResult iAsyncSend = oSocketMessage.BeginSend(aMsg, 0, aMsg.Length, SocketFlags.None, null, null);
                 bool bWaitResultSend = iAsyncSend.AsyncWaitHandle.WaitOne(new TimeSpan(0, 0, DefaultCommunicationTimeOut));
 
                 if (bWaitResultSend)
@@ -186,7 +186,7 @@ namespace SynSync.Common
                             int iByteRead = 0;
                             byte[] aBytes = new byte[131072]; // 128 Ko
 
-                            IAsyncResult iAsyncRead = oSocketMessage.BeginReceive(aBytes, 0, aBytes.Length, System.Net.Sockets.SocketFlags.None, out oError, null, null);
+                            IAsyncResult iAsyncRead = oSocketMessage.BeginReceive(aBytes, 0, aBytes.Length, SocketFlags.None, out oError, null, null);
                             bool bWaitResultRead = iAsyncRead.AsyncWaitHandle.WaitOne(new TimeSpan(0, 0, DefaultCommunicationTimeOut));
 
                             if (bWaitResultRead)

@@ -23,7 +23,7 @@ namespace SynSync.Common
         /// </summary>
         public string Receiver { get; set; }
         /// <summary>
-        /// All the Monparnasse infos already in the message (used to avoid infinite loop)
+        /// All the Montparnasse infos already in the message (used to avoid infinite loop)
         /// </summary>
         public List<string> ListForwardedMontparnasse { get; set; }
 
@@ -144,7 +144,7 @@ namespace SynSync.Common
         /// <summary>
         /// Construct a SyncMessage with the sync task that needs to be transmitted
         /// </summary>
-        /// <param name="command">General order to execute on Monparnasse</param>
+        /// <param name="command">General order to execute on Montparnasse</param>
         /// <param name="sender">Source that launch the order</param>
         /// <param name="receiver">Who will execute the order</param>
         /// <param name="optionalParameters">Order's parameters</param>
@@ -157,7 +157,7 @@ namespace SynSync.Common
 
             SynXML.SynXML oXML = new SynXML.SynXML();
             string sGUIDMessage = Guid.NewGuid().ToString();
-            oXML.xml_addMessage(sGUIDMessage, sender, "0.1", receiver, String.Empty, command, 1, false);
+            oXML.xml_addMessage(sGUIDMessage, sender, Const.CONST_CURRENT_VERSION, receiver, String.Empty, command, 1, false);
 
             if (optionalParameters != null && optionalParameters.Count > 0)
             {
