@@ -327,8 +327,7 @@ namespace SynSync.Server
                     {
                         SyncMessage oStatusMess = this.CreateStatusMessage(oMess);
 
-                        List<MontparnasseInfo> list = ListMontparnasses;
-                        MontparnasseInfo oMontparnasseSender = (from m in list where m.MontparnasseGUID == oMess.InitialSender && m.IsAlive select m).FirstOrDefault();
+                        MontparnasseInfo oMontparnasseSender = (from m in ListMontparnasses where m.MontparnasseGUID == oMess.InitialSender && m.IsAlive select m).FirstOrDefault();
                         // A message of an application has no Montparnasse to notify
                         if (oMontparnasseSender != null)
                             this.SendToMontparnasseInfo(oStatusMess, oMontparnasseSender);
@@ -542,7 +541,7 @@ namespace SynSync.Server
 
                 oCurrentState.moWorkingSocket = oSocketHandler;
 
-                oSocketHandler.BeginReceive(oCurrentState.abBuffer, 0, 131072,
+                oSocketHandler.BeginReceive(oCurrentState.abBuffer, 0, oCurrentState.abBuffer.Length,
                                             SocketFlags.None, SocketAsynReceive, oCurrentState);
             }
             catch (Exception ex)
@@ -553,36 +552,36 @@ namespace SynSync.Server
 
         private void SocketAsynReceive(IAsyncResult oAsyncRes)
         {
-            Socket moSockethandler = null;
+            Socket oSocketHandler = null;
             try
             {
                 SocketState oCurrentState = (SocketState)oAsyncRes.AsyncState;
 
-                moSockethandler = oCurrentState.moWorkingSocket;
-                int iBytesRead = moSockethandler.EndReceive(oAsyncRes);
+                oSocketHandler = oCurrentState.moWorkingSocket;
+                int iBytesRead = oSocketHandler.EndReceive(oAsyncRes);
 
                 if (iBytesRead > 0)
                 {
                     // A message may come in several reads : all of it is read before the next receive. Data that is not a SyncMessage ends the connection
-                    SyncMessage oResMessage = this.moSocketHelper.ReceiveMessage(oCurrentState.abBuffer, iBytesRead, moSockethandler);
+                    SyncMessage oResMessage = this.moSocketHelper.ReceiveMessage(oCurrentState.abBuffer, iBytesRead, oSocketHandler);
                     new Thread(() =>
                         {
                             if (oResMessage != null)
                             {
-                                this.TreatReceivedData(oResMessage, moSockethandler);
+                                this.TreatReceivedData(oResMessage, oSocketHandler);
                             }
                         }).Start();
 
                     SocketState oNextSocket = new SocketState();
-                    oNextSocket.moWorkingSocket = moSockethandler;
+                    oNextSocket.moWorkingSocket = oSocketHandler;
 
-                    moSockethandler.BeginReceive(oNextSocket.abBuffer, 0, 131072,
+                    oSocketHandler.BeginReceive(oNextSocket.abBuffer, 0, oNextSocket.abBuffer.Length,
                         SocketFlags.None, SocketAsynReceive, oNextSocket);
                 }
                 // If receive 0 bytes, communication on this socket is finished, so unreference the MontparnasseInfo in the list
                 else
                 {
-                    string sMontpGUID = this.GetMontparnasseGUIDFromIP(moSockethandler.RemoteEndPoint as IPEndPoint);
+                    string sMontpGUID = this.GetMontparnasseGUIDFromIP(oSocketHandler.RemoteEndPoint as IPEndPoint);
                     MontparnasseInfo oMontparnasse = this.ListMontparnasses.FirstOrDefault(m => m.MontparnasseGUID == sMontpGUID && m.MontparnasseSocket != null);
                     if (oMontparnasse != null)
                     {
@@ -594,8 +593,8 @@ namespace SynSync.Server
             catch
             {
                 // Fail silently 
-                if (moSockethandler != null)
-                    moSockethandler.Close();
+                if (oSocketHandler != null)
+                    oSocketHandler.Close();
             }
         }
 
@@ -694,7 +693,7 @@ namespace SynSync.Server
                     this.UpdateClientInfo(oRemoteIP, sMessage);
                     this.UpdateAllClients();
                 }
-                else if (sMessage.StartsWith("OFF"))
+                else if (sMessage.StartsWith(Const.CONST_DECONNECT_WORD))
                 {
                     new Thread(() => this.moSocketHelper.SendMessage(new SyncMessage("OK", false), oIncomingSocketConnection)).Start();
                     if (mbDebugMode)
@@ -818,14 +817,13 @@ namespace SynSync.Server
 
             string[] sCommandParams = sMessage.Split('|');
 
-            string[] sChatDialoguers = sCommandParams[0].Replace("CHAT:", String.Empty).Split('>');
+            string[] sChatDialoguers = sCommandParams[0].Replace(CONST_CHAT_MESSAGE, String.Empty).Split('>');
 
             if (this.ListLocalClients != null)
             {
                 ClientInfo oClient = this.ListLocalClients.FirstOrDefault(m => m.ClientGUID.ToLower() == sChatDialoguers[1].ToLower());
                 if (oClient != null)
                 {
-                    int iPort = oClient.CommunicationPort;
                     oClient.SendMessage(oReceivedMessage, true, "OK");
                     return;
                 }
@@ -973,7 +971,7 @@ namespace SynSync.Server
                     bNewMontparnasse = true;
 
                     oMontparnasseExist = new MontparnasseInfo(sPingData[1], oRemoteIP.Address.ToString(),
-                                                              SynSync.Server.Server.CONST_DEFAUT_SOCKET_PORT, true);
+                                                              CONST_DEFAUT_SOCKET_PORT, true);
                     ListMontparnasses.Add(oMontparnasseExist);
                 }
             }
@@ -991,7 +989,7 @@ namespace SynSync.Server
 
 
                 if (oMontparnasseExist.MontparnasseSocket == null ||
-                    ((oCommunicationSocket.RemoteEndPoint as IPEndPoint).Port !=
+                    (oRemoteIP.Port !=
                      (oMontparnasseExist.MontparnasseSocket.RemoteEndPoint as IPEndPoint).Port))
                 {
                     oMontparnasseExist.MontparnasseSocket = null;
@@ -1178,15 +1176,15 @@ namespace SynSync.Server
             if (string.IsNullOrEmpty(sClearMessage))
                 throw new ArgumentNullException("Server.DoTreatmentAccordingToMessage() : ClearMesasge must be filled");
 
-            SynXML.SynXML moSynXml = new SynXML.SynXML();
-            if (moSynXml.xml_LoadMessages(sClearMessage))
+            SynXML.SynXML oSynXml = new SynXML.SynXML();
+            if (oSynXml.xml_LoadMessages(sClearMessage))
             {
-                string msg = moSynXml.xml_getMessages();
+                string sGuidMessage = oSynXml.xml_getMessages();
 
-                if (!String.IsNullOrEmpty(msg))
+                if (!String.IsNullOrEmpty(sGuidMessage))
                 {
-                    string sCommand = moSynXml.xml_getCommand(msg);
-                    string sSender = moSynXml.xml_getSender(msg);
+                    string sCommand = oSynXml.xml_getCommand(sGuidMessage);
+                    string sSender = oSynXml.xml_getSender(sGuidMessage);
                     string sResponse = string.Empty;
 
                     ClientInfo oClientLinked =
@@ -1415,7 +1413,7 @@ namespace SynSync.Server
         {
             if (oConcernedMessage == null) return null;
 
-            SynXML.SynXML moSynXml = new SynXML.SynXML();
+            SynXML.SynXML oSynXml = new SynXML.SynXML();
             string sGuidMessage = Guid.NewGuid().ToString();
             SyncMessage oStatusMessage = null;
 
@@ -1423,12 +1421,12 @@ namespace SynSync.Server
 
             if (oConcernedMessage != null)
             {
-                sMessage = moSynXml.xml_addMessage(sGuidMessage, ServerUniqueID,
+                sMessage = oSynXml.xml_addMessage(sGuidMessage, ServerUniqueID,
                                                            Const.CONST_CURRENT_VERSION,
                                                            oConcernedMessage.InitialSender, String.Empty,
                                                            "UpdateMessageStatus", 1, false);
-                sMessage = moSynXml.xml_addItem(sGuidMessage, CONST_MESSAGE_STATUS_GUIDITEM, oConcernedMessage.GuidMessage, String.Empty);
-                sMessage = moSynXml.xml_addItem(sGuidMessage, CONST_MESSAGE_STATUS_STATUSITEM, oConcernedMessage.IsDelivered ? Const.CONST_FOUND_RECEIVER : Const.CONST_NOTFOUND_RECEIVER, String.Empty);
+                sMessage = oSynXml.xml_addItem(sGuidMessage, CONST_MESSAGE_STATUS_GUIDITEM, oConcernedMessage.GuidMessage, String.Empty);
+                sMessage = oSynXml.xml_addItem(sGuidMessage, CONST_MESSAGE_STATUS_STATUSITEM, oConcernedMessage.IsDelivered ? Const.CONST_FOUND_RECEIVER : Const.CONST_NOTFOUND_RECEIVER, String.Empty);
             }
 
             if (!String.IsNullOrEmpty(sMessage))
@@ -1518,7 +1516,7 @@ namespace SynSync.Server
             {
                 Log.EcrireSyncServ(
                     String.Format("SynServer.SendToMontparnasseInfo : Cannot send Message to montparnasse {0} !",
-                                  oMontparnasse.MontparnasseGUID.ToString()), Log.NIVEAULOG.MAXI);
+                                  oMontparnasse.MontparnasseGUID), Log.NIVEAULOG.MAXI);
             }
             else
             {
