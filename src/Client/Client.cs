@@ -78,7 +78,7 @@ namespace SynSync.Client
             ServerDefaultSocketPort = iServerSocketPort;
         }
 
-        public readonly string CONST_DEFAULT_CLIENT_PING = "PING__CLIENT__";
+        public readonly string CONST_DEFAULT_CLIENT_PING = Const.CONST_DEFAULT_CLIENT_PING;
         private readonly int CONST_TIMER_CLIENT_AUTOLOG_SECONDS = 30;
         private readonly int CONST_TIMER_CLIENT_SERVER_TEST_SECONDS = 30;
 
@@ -118,7 +118,6 @@ namespace SynSync.Client
                     bo_l_PortOK = true;
                     ListenDefaultSocketPort = iPortTemp;
                     oTcpListener.Stop();
-                    oTcpListener = null;
                 }
                 catch
                 {
@@ -166,7 +165,7 @@ namespace SynSync.Client
 
             try
             {
-                var currentIP = ((List<Object[]>)ClassSQL.ExecuteAvecRetour("SELECT MONTPARNASSE FROM MONTPARNASSES WHERE GUID='" + sGuidSql + "'")).Select(m => m[0].ToString()).FirstOrDefault();
+                var currentIP = ClassSQL.ExecuteAvecRetour("SELECT MONTPARNASSE FROM MONTPARNASSES WHERE GUID='" + sGuidSql + "'").Select(m => m[0].ToString()).FirstOrDefault();
                 if (!string.IsNullOrEmpty(currentIP) && currentIP != sIp)
                 {
                     //update
@@ -288,9 +287,9 @@ namespace SynSync.Client
                     if(bo_V_ForPing)
                     {
                         Log.EcrireSyncClient("Receive message : "+ oSyncResponse.Message, Log.NIVEAULOG.Normal, MyGUID);
-                        if(oSyncResponse.Message.ToUpper().Contains("PONG"))
+                        if(oSyncResponse.Message.ToUpper().Contains(Const.CONST_DEFAULT_RESPONSEALIVEMESSAGE))
                         {
-                            if(OnMessageReceived != null) OnMessageReceived(this, new MessageReceivedEventArgs(oSyncResponse.Message.ToString()));
+                            if(OnMessageReceived != null) OnMessageReceived(this, new MessageReceivedEventArgs(oSyncResponse.Message));
                             return oSyncResponse.Message;// 0K
                         }
                         else
@@ -351,7 +350,6 @@ namespace SynSync.Client
                 throw new ArgumentNullException("ch_V_Message", "Message must be filled to send it");
 
             bool bo_l_XmlMessage = ch_V_Message.StartsWith("<?xml");
-            StringBuilder oStrBuildMessageRecu = new StringBuilder();
 
             #endregion
 
@@ -415,9 +413,7 @@ namespace SynSync.Client
         public string GetNbMessagesFromServer()
         {
             string ch_l_XmlMessage = CreateCommand("GetMessages");
-            string ch_l_Response = SendMessage(ch_l_XmlMessage); 
-
-            return ch_l_Response;
+            return SendMessage(ch_l_XmlMessage);
         }
 
 
@@ -466,9 +462,7 @@ namespace SynSync.Client
         public string GetMessagesContentFromServer()
         {
             string ch_l_XmlMessage = CreateCommand("GetMessagesContent");
-            string ch_l_Response = (SendMessage(ch_l_XmlMessage));
-
-            return ch_l_Response;
+            return SendMessage(ch_l_XmlMessage);
         }
 
         public void GetOtherClientsFromServer()
@@ -539,9 +533,8 @@ namespace SynSync.Client
             try
             {
                 syncom.SynCom l_SynXMLmessage = new syncom.SynCom();
-                string ch_l_Port = o_SynConfig.Identifiant;
                 l_SynXMLmessage.xml_RAZMessage();
-                l_SynXMLmessage.xml_addMessage(l_SynXMLmessage.GetGuid(), MyGUID, "0.1", ch_l_Port, "", sCommand, 1, false);
+                l_SynXMLmessage.xml_addMessage(l_SynXMLmessage.GetGuid(), MyGUID, Const.CONST_CURRENT_VERSION, o_SynConfig.Identifiant, "", sCommand, 1, false);
                 return l_SynXMLmessage.xml_getXML();
             }
             catch (Exception ex)
@@ -570,7 +563,7 @@ namespace SynSync.Client
             }
             IAsyncResult result = SocketSendToServer.BeginConnect(
                 new IPEndPoint(IPAddress.Parse(new syncom.SynCom().GetMonIp()), ServerDefaultSocketPort), null, null);
-            result.AsyncWaitHandle.WaitOne(10000, true);
+            result.AsyncWaitHandle.WaitOne(CONST_DEFAULT_SECONDS_TIMEOUT_FOR_CONNECT * 1000, true);
 
             if (!SocketSendToServer.Connected)
             {
@@ -618,12 +611,12 @@ namespace SynSync.Client
 
                 byte[] abBuffer = new byte[CONST_DEFAULT_BUFFER_SIZE]; 
 
-                SocketState output = new SocketState();
-                output.abBuffer = abBuffer;
-                output.moWorkingSocket = workingSocket;
+                SocketState receivedState = new SocketState();
+                receivedState.abBuffer = abBuffer;
+                receivedState.moWorkingSocket = workingSocket;
 
-                workingSocket.BeginReceive(output.abBuffer, 0, CONST_DEFAULT_BUFFER_SIZE, SocketFlags.None,
-                    new AsyncCallback(ReceiveData), output);
+                workingSocket.BeginReceive(receivedState.abBuffer, 0, CONST_DEFAULT_BUFFER_SIZE, SocketFlags.None,
+                    new AsyncCallback(ReceiveData), receivedState);
             }
             catch (System.AccessViolationException oREx)
             {
@@ -653,7 +646,7 @@ namespace SynSync.Client
                             SyncMessage oMessage = this.moSocketHelper.ReceiveMessage(receivedState.abBuffer, iByteReceived, workingSocket);
                             if (oMessage != null)
                             {
-                                Log.EcrireSyncClient("RECEIVED : " + oMessage.Message.ToString(),
+                                Log.EcrireSyncClient("RECEIVED : " + oMessage.Message,
                                 Log.NIVEAULOG.Normal, MyGUID);
                                 if(oMessage.HighPriority) // On recoit un message prioritaire ?
                                 {
@@ -702,8 +695,7 @@ namespace SynSync.Client
                 {
                     // Process message received
                     moSocketHelper.SendMessage(new SyncMessage("OK"), oServerSocket);
-                    string xmlResponse = sReceivedPart;
-                    XMLProcess(xmlResponse);
+                    XMLProcess(sReceivedPart);
                     if(OnMessageReceived != null) OnMessageReceived(this, new MessageReceivedEventArgs(sReceivedPart));
                 }
                 else if (sReceivedPart.Contains(Server.Server.CONST_CHAT_MESSAGE))
@@ -712,11 +704,11 @@ namespace SynSync.Client
                     if(OnMessageReceived != null)
                         OnMessageReceived(this, new MessageReceivedEventArgs(sReceivedPart));
                 }
-                else if (sReceivedPart.Contains("CLIENTINFOS:"))
+                else if (sReceivedPart.Contains(Server.Server.CONST_CLIENTINFOS_RESPONSETAG))
                 {
                     moSocketHelper.SendMessage(new SyncMessage("OK"), oServerSocket);
                     string sClientInfos = sReceivedPart.Split(':')[1];
-                    this.cl_KnownClients = ClientInfo.DeserializeToCollection(sClientInfos).ToList<ClientInfo>();
+                    this.cl_KnownClients = ClientInfo.DeserializeToCollection(sClientInfos).ToList();
 
                     if(OnMessageReceived != null) OnMessageReceived(this, new MessageReceivedEventArgs(sReceivedPart));
                 }
@@ -727,7 +719,7 @@ namespace SynSync.Client
                 else
                 {
                     moSocketHelper.SendMessage(new SyncMessage("OK"), oServerSocket);
-                    if(OnMessageReceived != null) OnMessageReceived(this, new MessageReceivedEventArgs(sReceivedPart.ToString()));
+                    if(OnMessageReceived != null) OnMessageReceived(this, new MessageReceivedEventArgs(sReceivedPart));
                 }
             }
             catch (System.AccessViolationException  oREx)
@@ -754,16 +746,13 @@ namespace SynSync.Client
                 if (string.IsNullOrEmpty(sMessageXMLRecu) || !sMessageXMLRecu.StartsWith("<?xml"))
                     return;
 
-                string ch_l_Env;
-                SynXML.SynXML l_SynXMLDecoder = new SynXML.SynXML();
                 syncom.SynCom l_SynXMLmessage = new syncom.SynCom();
                 l_SynXMLmessage.xml_RAZMessage();
 
                 l_SynXMLmessage.xml_LoadMessage(sMessageXMLRecu);
-                ch_l_Env = l_SynXMLmessage.xml_getMessages().Split('^')[0];
-                string ch_l_GuidSender = l_SynXMLmessage.xml_getSender(ch_l_Env);
-                string ch_l_Commande = l_SynXMLmessage.xml_getCommand(ch_l_Env);
-                if (ch_l_Env == "" || ch_l_Commande == "")
+                string ch_l_GuidMessage = l_SynXMLmessage.xml_getMessages().Split('^')[0];
+                string ch_l_Commande = l_SynXMLmessage.xml_getCommand(ch_l_GuidMessage);
+                if (ch_l_GuidMessage == "" || ch_l_Commande == "")
                     return;
 
                 switch (ch_l_Commande)
@@ -794,8 +783,7 @@ namespace SynSync.Client
             SyncMessage oCurrent;
             lock (cl_FoundStatusMessages)
             {
-                oCurrent = cl_FoundStatusMessages.FirstOrDefault<SyncMessage>(
-                    new Func<SyncMessage, bool>(m => { return m.GuidMessage == cl_V_oXmlMessage.xml_getValue(sGuid, oParameters[0]); }));
+                oCurrent = cl_FoundStatusMessages.FirstOrDefault(m => m.GuidMessage == cl_V_oXmlMessage.xml_getValue(sGuid, oParameters[0]));
 
                 if(oCurrent == null)
                 {
@@ -852,7 +840,6 @@ namespace SynSync.Client
                 {
                     syncom.SynCom oSynCom = new SynCom();
                     oSynCom.SynSyncServer_Start();
-                    oSynCom = null;
                     Thread.Sleep(1000);
                     Connect();
                 }
