@@ -9,7 +9,7 @@ using System.Net.Sockets;
 namespace SynSync.Server
 {
     /// <summary>
-    /// Class used to described .
+    /// Class used to describe a client : an application of this machine, or of a Montparnasse.
     /// </summary>
     public class ClientInfo
     {
@@ -132,7 +132,7 @@ namespace SynSync.Server
         /// <returns>enumerable ClientInfo that can be followed</returns>
         public static IEnumerable<ClientInfo> DeserializeToCollection(string sSerializeString, bool bCreateSocketHelper = true)
         {
-            IEnumerable<string> listClientsSerializeString = sSerializeString.Split(new string[] { "}" }, StringSplitOptions.RemoveEmptyEntries).Select(m => m.ToString() + "}");
+            IEnumerable<string> listClientsSerializeString = sSerializeString.Split(new string[] { "}" }, StringSplitOptions.RemoveEmptyEntries).Select(m => m + "}");
             foreach (string sSerializeClient in listClientsSerializeString)
                 yield return Deserialize(sSerializeClient, bCreateSocketHelper);
         }
